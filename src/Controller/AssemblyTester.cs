@@ -1,5 +1,5 @@
 using Assembler.Code;
-using Assembler.Code.Enums;
+using static Assembler.Code.Enums;
 using Assembler.Interfaces;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 using Assembler.Code;
-using Assembler.Code.Enums;
+using static Assembler.Code.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
