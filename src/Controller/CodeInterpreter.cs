@@ -163,8 +163,12 @@ namespace Assembler.Controller
                     PushCode(args); break;
                 case "POP":
                     PopCode(args); break;
+                case "DEC":
+                    DecCode(args); break;
                 case "IN":
+                    InCode(args); break;
                 case "OUT":
+                    OutCode(args); break;
                 default:
                     break;
 
