@@ -10,16 +10,16 @@ namespace Assembler.Tests
         public void ReadFileListsDataAndCodeWithLabelsResolved()
         {
             var errors = new List<string>();
-            var assembler = Source.Read("DATA:\nx 5\nmsg \"Hi\"\nCODE:\n// comentario\nstart: MOV A,(x)\nADD A,0Ah  // suma\nJMP end\nend: NOP\nFOO A\n", errors);
+            var assembler = Source.Read("DATA:\nx 5\ny -3d\nmsg \"Hi\"\nCODE:\n// comentario\nstart: MOV A,(x)\nADD A,0Ah  // suma\nJMP end\nend: NOP\nFOO A\n", errors);
 
             Assert.Equal(new[] {
-                "MOV B,5", "MOV (0),B", "MOV B,72", "MOV (1),B", "MOV B,105", "MOV (2),B", "MOV B,0", "MOV (3),B",
-                "MOV B,0", "MOV A,(0)", "ADD A,10", "JMP 12", "NOP " }, assembler.ar.code.codelist.Select(c => c.line));
-            Assert.Equal(13, assembler.ar.code.romaddress);
-            Assert.Equal(4, assembler.ar.code.ramaddress);
-            Assert.Equal(2, assembler.ar.code.variables);
-            Assert.Equal(9, assembler.ar.datalenght);
-            Assert.Equal(new[] { "Línea [0010] Error - Comprensión: [ FOO A ] No parece válido." }, errors);
+                "MOV B,5", "MOV (0),B", "MOV B,-3", "MOV (1),B", "MOV B,72", "MOV (2),B", "MOV B,105", "MOV (3),B",
+                "MOV B,0", "MOV (4),B", "MOV B,0", "MOV A,(0)", "ADD A,10", "JMP 14", "NOP " }, assembler.ar.code.codelist.Select(c => c.line));
+            Assert.Equal(15, assembler.ar.code.romaddress);
+            Assert.Equal(5, assembler.ar.code.ramaddress);
+            Assert.Equal(3, assembler.ar.code.variables);
+            Assert.Equal(11, assembler.ar.datalenght);
+            Assert.Equal(new[] { "Línea [0011] Error - Comprensión: [ FOO A ] No parece válido." }, errors);
         }
 
         [Fact]
@@ -49,13 +49,13 @@ namespace Assembler.Tests
         }
 
         [Fact]
-        public void RejectedMovForms()
+        public void RejectedMovAndSingleOperandForms()
         {
             var errors = new List<string>();
-            var assembler = Source.Read("DATA:\nCODE:\nMOV A,A\nMOV B,B\nMOV (B),B\nMOV (1),(B)\nMOV (B),(2)\nMOV (1),5\nMOV 5,A\nMOV (1),A\n", errors);
+            var assembler = Source.Read("DATA:\nCODE:\nMOV A,A\nMOV B,B\nMOV (B),B\nMOV (1),(B)\nMOV (B),(2)\nMOV (1),5\nMOV 5,A\nMOV (1),A\nNOT B\nADD A\nSHL A\nADD (3)\n", errors);
 
-            Assert.Equal(new[] { "MOV (1),A" }, assembler.ar.code.codelist.Select(c => c.line));
-            Assert.Equal(7, errors.Count);
+            Assert.Equal(new[] { "MOV (1),A", "ADD (3)" }, assembler.ar.code.codelist.Select(c => c.line));
+            Assert.Equal(10, errors.Count);
             Assert.All(errors, e => Assert.EndsWith("No parece válido.", e));
         }
     }

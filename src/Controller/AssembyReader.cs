@@ -11,7 +11,7 @@ namespace Assembler.Controller
         private Regex rxstartspace = new Regex(@"^ ", RegexOptions.Compiled);
         private Regex rxendspace = new Regex(@" $", RegexOptions.Compiled);
         private Regex rxdata = new Regex(@"^DATA:$", RegexOptions.Compiled);
-        private Regex rxvar = new Regex(@"^(\w+) (\b-?[0-9]+d|[0-9a-fA-F]+h|[0-1]+b|'[\x20-\x7E]'|-?[0-9]+\b)$", RegexOptions.Compiled);
+        private Regex rxvar = new Regex(@"^(\w+) (-?[0-9]+d|[0-9a-fA-F]+h|[0-1]+b|'[\x20-\x7E]'|-?[0-9]+\b)$", RegexOptions.Compiled);
         private Regex rxnumber = new Regex(@"^(\b-?[0-9]+d|[0-9a-fA-F]+h|[0-1]+b|'[\x20-\x7E]'|-?[0-9]+\b)$", RegexOptions.Compiled);
         private Regex rxstring = new Regex(@"^\s*(\w+)\s+""([\x20 -\x7E]*)""\s*$", RegexOptions.Compiled);
         private Regex rxcode = new Regex(@"^CODE:$", RegexOptions.Compiled);

@@ -283,6 +283,7 @@ namespace Assembler.Controller
             {
                 // The single-operand form is only valid as "(x)"; the result goes to that memory
                 // location.
+                if (!rxparentesis.IsMatch(args)) return;
                 m = rxparentesis.Match(args);
                 code.objetive = Objetive.Mem;
                 if (rxliteral.IsMatch(m.Groups[1].Value))
@@ -358,6 +359,7 @@ namespace Assembler.Controller
             Match m;
             if (rxsingle.IsMatch(args))
             {
+                if (!rxparentesis.IsMatch(args)) return;
                 m = rxparentesis.Match(args);
                 code.objetive = Objetive.Mem;
                 if (rxliteral.IsMatch(m.Groups[1].Value))
