@@ -12,7 +12,7 @@ namespace Assembler.Controller
         private Regex rxendspace = new Regex(@" $", RegexOptions.Compiled);
         private Regex rxdata = new Regex(@"^DATA:$", RegexOptions.Compiled);
         private Regex rxvar = new Regex(@"^(\w+) (-?[0-9]+d|[0-9a-fA-F]+h|[0-1]+b|'[\x20-\x7E]'|-?[0-9]+\b)$", RegexOptions.Compiled);
-        private Regex rxnumber = new Regex(@"^(\b-?[0-9]+d|[0-9a-fA-F]+h|[0-1]+b|'[\x20-\x7E]'|-?[0-9]+\b)$", RegexOptions.Compiled);
+        private Regex rxnumber = new Regex(@"^(-?[0-9]+d|[0-9a-fA-F]+h|[0-1]+b|'[\x20-\x7E]'|-?[0-9]+\b)$", RegexOptions.Compiled);
         private Regex rxstring = new Regex(@"^\s*(\w+)\s+""([\x20 -\x7E]*)""\s*$", RegexOptions.Compiled);
         private Regex rxcode = new Regex(@"^CODE:$", RegexOptions.Compiled);
         private Regex rxintruction = new Regex(@"^([A-Z]+)( (\(?(-?\w+|'[\x20 -\x7E]')\)?(,\(?(-?\w+|'[\x20 -\x7E]')\)?)?))?$", RegexOptions.Compiled);
