@@ -154,7 +154,10 @@ namespace Assembler
 
 		private void FileDragDrop(object sender, DragEventArgs e)
 		{
-			// Only the first dropped file is loaded.
+			// Only the first dropped file is loaded; a drop that holds no files is ignored.
+			if (!e.Data.GetDataPresent(DataFormats.FileDrop)) {
+				return;
+			}
 			string path = Path.GetFullPath(((string[])e.Data.GetData(DataFormats.FileDrop))[0]);
 			bool isTesting = false;
 
@@ -467,6 +470,7 @@ namespace Assembler
 				if (IsInitialized) {
 					if (NextCode != null) {
 						NextCode.FontWeight = FontWeights.Normal;
+						NextCode.FontStyle = FontStyles.Normal;
 					}
 					// When PC runs past the last line, nothing new is highlighted.
 					if (ROMTextBoxes.Length > tester.PC) {
