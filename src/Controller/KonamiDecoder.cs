@@ -50,7 +50,10 @@ namespace Assembler.Controller
                 }
                 else if (codes_match[i] > 0 && e.Key != this.codes[i][codes_match[i]])
                 {
-                    codes_match[i] = 0;
+                    // The keys matched so far and this one may still end with the start of the
+                    // sequence, as Up, Up, Up does with Up, Up.
+                    List<Key> pressed = this.codes[i].Take(codes_match[i]).Concat(new[] { e.Key }).ToList();
+                    codes_match[i] = Enumerable.Range(1, codes_match[i]).Reverse().FirstOrDefault(j => pressed.Skip(pressed.Count - j).SequenceEqual(this.codes[i].Take(j)));
                 }
             }
         }
