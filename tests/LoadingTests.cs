@@ -10,15 +10,15 @@ namespace Assembler.Tests
         public void ReadFileListsDataAndCodeWithLabelsResolved()
         {
             var errors = new List<string>();
-            var assembler = Source.Read("DATA:\nx 5\ny -3d\n-3d\nmsg \"Hi\"\nCODE:\n// comentario\nstart: MOV A,(x)\nADD A,0Ah  // suma\nJMP end\nend: NOP\nFOO A\n", errors);
+            var assembler = Source.Read("DATA:\nx 5\ny -3d\n-3d\nmsg \"H\ti\"\nCODE:\n// comentario\nstart: MOV A,(x)\nADD A,0Ah  // suma\nJMP end\nend: NOP\nFOO A\n", errors);
 
             Assert.Equal(new[] {
                 "MOV B,5", "MOV (0),B", "MOV B,-3", "MOV (1),B", "MOV B,-3", "MOV (2),B", "MOV B,72", "MOV (3),B",
-                "MOV B,105", "MOV (4),B", "MOV B,0", "MOV (5),B", "MOV B,0", "MOV A,(0)", "ADD A,10", "JMP 16", "NOP " }, assembler.ar.code.codelist.Select(c => c.line));
-            Assert.Equal(17, assembler.ar.code.romaddress);
-            Assert.Equal(6, assembler.ar.code.ramaddress);
+                "MOV B,32", "MOV (4),B", "MOV B,105", "MOV (5),B", "MOV B,0", "MOV (6),B", "MOV B,0", "MOV A,(0)", "ADD A,10", "JMP 18", "NOP " }, assembler.ar.code.codelist.Select(c => c.line));
+            Assert.Equal(19, assembler.ar.code.romaddress);
+            Assert.Equal(7, assembler.ar.code.ramaddress);
             Assert.Equal(3, assembler.ar.code.variables);
-            Assert.Equal(13, assembler.ar.datalenght);
+            Assert.Equal(15, assembler.ar.datalenght);
             Assert.Equal(new[] { "Línea [0012] Error - Comprensión: [ FOO A ] No parece válido." }, errors);
         }
 

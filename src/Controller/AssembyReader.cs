@@ -17,6 +17,7 @@ namespace Assembler.Controller
         private Regex rxcode = new Regex(@"^CODE:$", RegexOptions.Compiled);
         private Regex rxintruction = new Regex(@"^([A-Z]+)( (\(?(-?\w+|'[\x20 -\x7E]')\)?(,\(?(-?\w+|'[\x20 -\x7E]')\)?)?))?$", RegexOptions.Compiled);
         private Regex rxlabel = new Regex(@"^(\w+):", RegexOptions.Compiled);
+        private Regex rxcomment = new Regex(@"(?<=^(?:[^""]|""[^""]*""|'""')*)//", RegexOptions.Compiled);
 
         internal bool datablock = false;
         internal bool codeblock = false;
@@ -35,9 +36,9 @@ namespace Assembler.Controller
 
         private string StandarizeLine(ref string line)
         {
-            // Everything after the first "//" is a comment. The split always returns at least one
-            // element, so line is never null here.
-            string[] linecomment = line.Split(new string[] { "//" }, 2, System.StringSplitOptions.None);
+            // Everything after the first "//" outside a string literal is a comment. The split always
+            // returns at least one element, so line is never null here.
+            string[] linecomment = rxcomment.Split(line, 2);
             line = linecomment.Length > 0 ? linecomment[0] : null;
             if (line != null)
             {
@@ -56,7 +57,7 @@ namespace Assembler.Controller
                 line = rxendspace.Replace(line, "");
                 // The collapsed literal is regex-escaped so that characters like '.' or '(' in the
                 // text match literally.
-                if (rxstring.IsMatch(line)) line = System.Text.RegularExpressions.Regex.Replace(line, System.Text.RegularExpressions.Regex.Escape(rxstring.Match(line).Groups[2].Value), cadena);
+                if (cadena != null && rxstring.IsMatch(line)) line = System.Text.RegularExpressions.Regex.Replace(line, System.Text.RegularExpressions.Regex.Escape(rxstring.Match(line).Groups[2].Value), cadena.Replace("$", "$$"));
             }
             return linecomment.Length > 1 ? linecomment[1] : null;
         }
