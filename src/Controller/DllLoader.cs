@@ -63,38 +63,14 @@ namespace Assembler.Controller
         }
         internal Assembler.Interfaces.IIO LoadIO()
         {
-            Assembler.Interfaces.IIO result = null;
             // The add-in must expose the class AssemblerDll.IO in IO.dll; null means the IO
             // features are unavailable.
-            object result2 = LoadObject(typeof(Assembler.Interfaces.IIO), "IO", "AssemblerDll", "IO.dll");
-            if (result2 != null)
-            {
-                try
-                {
-                    result = result2 as Assembler.Interfaces.IIO;
-                }
-                catch (Exception)
-                {
-                }
-            }
-            return result;
+            return LoadObject(typeof(Assembler.Interfaces.IIO), "IO", "AssemblerDll", "IO.dll") as Assembler.Interfaces.IIO;
         }
         internal Assembler.Interfaces.ICodeWriter LoadCodeWriter()
         {
-            Assembler.Interfaces.ICodeWriter result = null;
             // The add-in must expose AssemblerDll.CodeWriter in CodeWriter.dll.
-            object result2 = LoadObject(typeof(Assembler.Interfaces.ICodeWriter), "CodeWriter", "AssemblerDll", "CodeWriter.dll");
-            if (result2 != null)
-            {
-                try
-                {
-                    result = result2 as Assembler.Interfaces.ICodeWriter;
-                }
-                catch (Exception)
-                {
-                }
-            }
-            return result;
+            return LoadObject(typeof(Assembler.Interfaces.ICodeWriter), "CodeWriter", "AssemblerDll", "CodeWriter.dll") as Assembler.Interfaces.ICodeWriter;
         }
     }
 }
