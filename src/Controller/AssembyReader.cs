@@ -57,7 +57,7 @@ namespace Assembler.Controller
                 line = rxendspace.Replace(line, "");
                 // The collapsed literal is regex-escaped so that characters like '.' or '(' in the
                 // text match literally.
-                if (cadena != null && rxstring.IsMatch(line)) line = System.Text.RegularExpressions.Regex.Replace(line, System.Text.RegularExpressions.Regex.Escape(rxstring.Match(line).Groups[2].Value), cadena.Replace("$", "$$"));
+                if (cadena != null && rxstring.IsMatch(line)) line = Regex.Replace(line, Regex.Escape(rxstring.Match(line).Groups[2].Value), cadena.Replace("$", "$$"));
             }
             return linecomment.Length > 1 ? linecomment[1] : null;
         }

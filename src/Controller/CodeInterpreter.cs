@@ -302,7 +302,7 @@ namespace Assembler.Controller
                         break;
                     case "B":
                         code.objetive = Objetive.B;
-                        break; ;
+                        break;
                     default:
                         return;
                 }
@@ -346,7 +346,7 @@ namespace Assembler.Controller
             // With B as target only the default sources are allowed, so "ADD B,A" is the one
             // accepted dual form with B.
             if (code.objetive == Objetive.B)
-                if ((code.froma) != default(FromA) || code.fromb != default(FromB))
+                if (code.froma != FromA.A || code.fromb != FromB.B)
                 { return; }
             code.operation = operation;
             AddInstrucction(code);
@@ -378,7 +378,7 @@ namespace Assembler.Controller
                         break;
                     case "B":
                         code.objetive = Objetive.B;
-                        break; ;
+                        break;
                     default:
                         return;
                 }
