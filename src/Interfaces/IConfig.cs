@@ -47,8 +47,7 @@ namespace Assembler.Interfaces
         string result_path { get; set; }
 
         /// <summary>
-        /// Assemble overwrites result_path with file_path plus extension_out before the writer
-        /// runs.
+        /// Mostrar los errores de carga de los plug-ins
         /// </summary>
         bool dll_report_error { get; set; }
 
